@@ -1,0 +1,6 @@
+namespace zensaLix.Comun.Red;
+
+public interface IRegistro
+{
+    void Escribir(string evento);
+}
