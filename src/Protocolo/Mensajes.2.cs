@@ -15,7 +15,7 @@ public enum TipoMensaje : byte
 
 public enum ResultadoAuth : byte
 {
-    Ok = 0,
+    Correcto = 0,
     Incorrecta = 1,
     Bloqueado = 2,
     IdIncorrecto = 3,

@@ -61,7 +61,7 @@ public static class ClienteDirecto
                 desafio.Paralelismo), token).ConfigureAwait(false);
 
             var nonceCliente = RandomNumberGenerator.GetBytes(32);
-            var prueba = Credencial.Prueba(clave, servidor: false, desafio.NonceServidor, nonceCliente, huella);
+            var prueba = Credencial.Prueba(clave, delEquipo: false, desafio.NonceServidor, nonceCliente, huella);
             await Marco.EscribirAsync(ssl, TipoMensaje.Respuesta,
                 new Respuesta(nonceCliente, prueba).Codificar(), token).ConfigureAwait(false);
 
@@ -71,7 +71,7 @@ public static class ClienteDirecto
             if (resultado.Estado != ResultadoAuth.Correcto) throw Falla(resultado);
 
             // El servidor también debe demostrar que conoce la contraseña.
-            var esperada = Credencial.Prueba(clave, servidor: true, desafio.NonceServidor, nonceCliente, huella);
+            var esperada = Credencial.Prueba(clave, delEquipo: true, desafio.NonceServidor, nonceCliente, huella);
             if (!CryptographicOperations.FixedTimeEquals(
                     esperada, resultado.PruebaServidor))
                 throw new AutenticacionException(ResultadoAuth.Incorrecta, 0, "El equipo no pudo demostrar su identidad.");
