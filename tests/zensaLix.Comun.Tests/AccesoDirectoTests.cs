@@ -154,21 +154,24 @@ public sealed class AccesoDirectoTests
         using var rsa = RSA.Create(2048);
         using var equipo = new Equipo();
         equipo.Servidor.Verificador = new VerificadorIdentidad(Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo()));
-        Task<IdentidadMsg?> Firmar(byte[] nonce, CancellationToken _)
+        using var api = ApiFalsa.Cliente(p =>
         {
             var payload = Encoding.UTF8.GetBytes(new JsonObject
             {
                 ["v"] = 1,
-                ["nonce"] = Convert.ToBase64String(caso == "otroNonce" ? RandomNumberGenerator.GetBytes(32) : nonce),
+                ["nonce"] = caso == "otroNonce" ? Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)) : (string)p["nonce"]!,
                 ["uid"] = 7, ["nombre"] = "Laura", ["apellido"] = "Gómez",
                 ["foto"] = Convert.ToBase64String(caso == "fotoNoJpeg" ? [1, 2, 3, 4] : Jpeg),
             }.ToJsonString());
             var firma = rsa.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             if (caso == "firmaMala") firma[0] ^= 1;
-            return Task.FromResult<IdentidadMsg?>(new IdentidadMsg(payload, firma));
-        }
+            return (200, new JsonObject
+            {
+                ["ok"] = true, ["payload"] = Convert.ToBase64String(payload), ["firma"] = Convert.ToBase64String(firma),
+            }.ToJsonString());
+        }, out _);
 
-        using var cliente = await equipo.ConectarAsync(firmar: Firmar);
+        using var cliente = await equipo.ConectarAsync(firmar: async (n, ct) => await api.FirmarIdentidadAsync(n, ct));
         var tecnico = (await equipo.Sesion.Task.WaitAsync(TimeSpan.FromSeconds(30))).Tecnico!;
         Assert.Equal((verificado, nombre, conFoto), (tecnico.Verificado, tecnico.NombreCompleto, tecnico.Foto is not null));
     }
