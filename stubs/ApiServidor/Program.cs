@@ -91,7 +91,7 @@ JsonObject Atender(JsonObject p)
     if (accion == "recuperar")
     {
         var u = usuarios.FirstOrDefault(x => x.Dni == (string?)p["dni"]) ?? throw new Fallo(404, "No hay un usuario con ese DNI.");
-        u.Clave = RandomNumberGenerator.GetString("ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnpqrstuvwxyz23456789", 10);
+        u.Clave = Convert.ToHexString(RandomNumberGenerator.GetBytes(6));
         u.DebeCambiar = true;
         Console.WriteLine($"Correo a {u.Dni}: su contraseña nueva es {u.Clave}");
         return new JsonObject { ["mensaje"] = "Te enviamos una contraseña nueva por correo." };
@@ -135,19 +135,15 @@ JsonObject Atender(JsonObject p)
             equipos[id]["ultima_conexion"] ??= null;
             return new JsonObject { ["id"] = id };
         case "equipo_borrar":
-            Buscar(equipos, (int)p["id"]!);
-            equipos.Remove((int)p["id"]!);
-            clavesFijas.Remove((int)p["id"]!);
+            clavesFijas.Remove(Borrar(equipos, p));
             return new JsonObject();
         case "cliente_borrar":
-            Buscar(clientes, (int)p["id"]!);
-            clientes.Remove((int)p["id"]!);
-            foreach (var e in equipos.Values.Where(e => (int?)e["cliente_id"] == (int)p["id"]!)) e["cliente_id"] = null;
+            int cliente = Borrar(clientes, p);
+            foreach (var e in equipos.Values.Where(e => (int?)e["cliente_id"] == cliente)) e["cliente_id"] = null;
             return new JsonObject();
         case "grupo_borrar":
-            Buscar(grupos, (int)p["id"]!);
-            grupos.Remove((int)p["id"]!);
-            foreach (var c in clientes.Values.Where(c => (int?)c["grupo_id"] == (int)p["id"]!)) c["grupo_id"] = null;
+            int grupo = Borrar(grupos, p);
+            foreach (var c in clientes.Values.Where(c => (int?)c["grupo_id"] == grupo)) c["grupo_id"] = null;
             return new JsonObject();
         case "favorito":
             Buscar(equipos, (int)p["equipo_id"]!)["favorito"] = (bool)p["favorito"]!;
@@ -220,6 +216,9 @@ int Guardar(Dictionary<int, JsonObject> tabla, JsonObject p, params string[] cam
     foreach (var campo in campos) tabla[id][campo] = p[campo]?.DeepClone();
     return id;
 }
+
+static int Borrar(Dictionary<int, JsonObject> tabla, JsonObject p) =>
+    tabla.Remove((int)p["id"]!) ? (int)p["id"]! : throw new Fallo(404, "No existe.");
 
 static JsonObject Buscar(Dictionary<int, JsonObject> tabla, int id) =>
     tabla.TryGetValue(id, out var fila) ? fila : throw new Fallo(404, "No existe.");
