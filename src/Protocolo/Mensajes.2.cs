@@ -15,7 +15,7 @@ public enum TipoMensaje : byte
 
 public enum ResultadoAuth : byte
 {
-    Correcto = 0,
+    Ok = 0,
     Incorrecta = 1,
     Bloqueado = 2,
     IdIncorrecto = 3,

@@ -68,7 +68,7 @@ public static class ClienteDirecto
             (tipo, datos) = await Marco.LeerAsync(ssl, 1024, token).ConfigureAwait(false);
             if (tipo != TipoMensaje.Resultado) throw new ProtocoloException("Se esperaba el resultado.");
             var resultado = Resultado.Decodificar(datos);
-            if (resultado.Estado != ResultadoAuth.Correcto) throw Falla(resultado);
+            if (resultado.Estado != ResultadoAuth.Ok) throw Falla(resultado);
 
             // El servidor también debe demostrar que conoce la contraseña.
             var esperada = Credencial.Prueba(clave, delEquipo: true, desafio.NonceServidor, nonceCliente, huella);

@@ -216,7 +216,7 @@ public sealed class ServidorDirecto : IDisposable
 
             var prueba = Credencial.Prueba(clave, true, nonceServidor, resp.NonceCliente, _huella);
             await Marco.EscribirAsync(ssl, TipoMensaje.Resultado,
-                new Resultado(ResultadoAuth.Correcto, 0, prueba).Codificar(), ct).ConfigureAwait(false);
+                new Resultado(ResultadoAuth.Ok, 0, prueba).Codificar(), ct).ConfigureAwait(false);
 
             (tipo, datos) = await Marco.LeerAsync(ssl, 65536, ct).ConfigureAwait(false);
             if (tipo != TipoMensaje.Identidad)
