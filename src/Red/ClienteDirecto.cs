@@ -48,10 +48,10 @@ public static class ClienteDirecto
             var huella = CertificadoLocal.Huella(ssl.RemoteCertificate!);
 
             await Marco.EscribirAsync(ssl, TipoMensaje.Hola,
-                new Hola(3, idEsperado, nombre, apellido).Codificar(), token)
+                new Hola(Marco.VersionProtocolo, idEsperado, nombre, apellido).Codificar(), token)
                 .ConfigureAwait(false);
 
-            var (tipo, datos) = await Marco.LeerAsync(ssl, 1024, token).ConfigureAwait(false);
+            var (tipo, datos) = await Marco.LeerAsync(ssl, Marco.MaxAntesDeAutenticar, token).ConfigureAwait(false);
             if (tipo == TipoMensaje.Resultado) throw Falla(Resultado.Decodificar(datos));
             if (tipo != TipoMensaje.Desafio) throw new ProtocoloException("Se esperaba el desafío.");
             var desafio = Desafio.Decodificar(datos);
@@ -65,7 +65,7 @@ public static class ClienteDirecto
             await Marco.EscribirAsync(ssl, TipoMensaje.Respuesta,
                 new Respuesta(nonceCliente, prueba).Codificar(), token).ConfigureAwait(false);
 
-            (tipo, datos) = await Marco.LeerAsync(ssl, 1024, token).ConfigureAwait(false);
+            (tipo, datos) = await Marco.LeerAsync(ssl, Marco.MaxAntesDeAutenticar, token).ConfigureAwait(false);
             if (tipo != TipoMensaje.Resultado) throw new ProtocoloException("Se esperaba el resultado.");
             var resultado = Resultado.Decodificar(datos);
             if (resultado.Estado != ResultadoAuth.Ok) throw Falla(resultado);
@@ -96,7 +96,7 @@ public static class ClienteDirecto
 
             while (true)
             {
-                (tipo, datos) = await Marco.LeerAsync(ssl, 1024, espera.Token).ConfigureAwait(false);
+                (tipo, datos) = await Marco.LeerAsync(ssl, Marco.MaxAntesDeAutenticar, espera.Token).ConfigureAwait(false);
                 if (tipo != TipoMensaje.Estado) throw new ProtocoloException("Se esperaba el estado de la sesión.");
                 var estado = EstadoSesion.Decodificar(datos);
                 alEstado?.Invoke(estado);

@@ -156,10 +156,10 @@ public sealed class ServidorDirecto : IDisposable
                 ClientCertificateRequired = false,
             }, ct).ConfigureAwait(false);
 
-            var (tipo, datos) = await Marco.LeerAsync(ssl, 1024, ct).ConfigureAwait(false);
+            var (tipo, datos) = await Marco.LeerAsync(ssl, Marco.MaxAntesDeAutenticar, ct).ConfigureAwait(false);
             if (tipo != TipoMensaje.Hola) throw new ProtocoloException("Se esperaba Hola.");
             var hola = Hola.Decodificar(datos);
-            if (hola.Version != 3)
+            if (hola.Version != Marco.VersionProtocolo)
             {
                 await Responder(ssl, ResultadoAuth.VersionNoSoportada, 0, ct);
                 return;
@@ -184,7 +184,7 @@ public sealed class ServidorDirecto : IDisposable
                 new Desafio(_idEquipo, cred.Sal, cred.MemoriaKiB, cred.Iteraciones,
                     cred.Paralelismo, nonceServidor).Codificar(), ct).ConfigureAwait(false);
 
-            (tipo, datos) = await Marco.LeerAsync(ssl, 1024, ct).ConfigureAwait(false);
+            (tipo, datos) = await Marco.LeerAsync(ssl, Marco.MaxAntesDeAutenticar, ct).ConfigureAwait(false);
             if (tipo != TipoMensaje.Respuesta) throw new ProtocoloException("Se esperaba Respuesta.");
             var resp = Respuesta.Decodificar(datos);
 
@@ -218,7 +218,7 @@ public sealed class ServidorDirecto : IDisposable
             await Marco.EscribirAsync(ssl, TipoMensaje.Resultado,
                 new Resultado(ResultadoAuth.Ok, 0, prueba).Codificar(), ct).ConfigureAwait(false);
 
-            (tipo, datos) = await Marco.LeerAsync(ssl, 65536, ct).ConfigureAwait(false);
+            (tipo, datos) = await Marco.LeerAsync(ssl, Marco.MaxIdentidad, ct).ConfigureAwait(false);
             if (tipo != TipoMensaje.Identidad)
                 throw new ProtocoloException("Se esperaba la identidad.");
 
