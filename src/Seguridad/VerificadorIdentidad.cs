@@ -85,8 +85,7 @@ public sealed class VerificadorIdentidad
             {
                 byte[] bytes = Convert.FromBase64String(fotoB64);
                 // Se exige tamaño acotado y cabecera JPEG.
-                if (bytes.Length is > 0 and <= MaxFoto
-                    && bytes.Length > 3
+                if (bytes.Length is > 3 and <= MaxFoto
                     && bytes[0] == 0xFF && bytes[1] == 0xD8 && bytes[2] == 0xFF)
                 {
                     foto = bytes;
