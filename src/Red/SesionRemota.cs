@@ -13,7 +13,7 @@ public sealed class SesionRemota : IDisposable
 
     public SesionRemota(SslStream flujo, string direccionRemota, DatosTecnico? tecnico = null)
     {
-        Flujo = flujo;
+        _flujo = flujo;
         DireccionRemota = direccionRemota;
         Tecnico = tecnico;
     }
@@ -30,7 +30,7 @@ public sealed class SesionRemota : IDisposable
     public async Task EnviarAsync(TipoMensaje tipo, byte[] carga, CancellationToken ct = default)
     {
         await _escritura.WaitAsync(ct).ConfigureAwait(false);
-        try { await Marco.EscribirAsync(Flujo, tipo, carga, ct).ConfigureAwait(false); }
+        try { await Marco.EscribirAsync(_flujo, tipo, carga, ct).ConfigureAwait(false); }
         finally { _escritura.Release(); }
     }
 
@@ -40,7 +40,7 @@ public sealed class SesionRemota : IDisposable
     /// <summary>Null si el par cerró sin avisar (desconexión limpia o caída).</summary>
     public async Task<(TipoMensaje Tipo, byte[] Carga)?> RecibirMensajeAsync(CancellationToken ct = default)
     {
-        try { return await Marco.LeerAsync(Flujo, Marco.MaxSesion, ct).ConfigureAwait(false); }
+        try { return await Marco.LeerAsync(_flujo, Marco.MaxSesion, ct).ConfigureAwait(false); }
         catch (EndOfStreamException) { return null; }
         catch (System.IO.IOException) { return null; }      // TLS sin cierre de envoltura
         catch (ObjectDisposedException) { return null; }
@@ -55,7 +55,7 @@ public sealed class SesionRemota : IDisposable
         return m.Value.Carga;
     }
 
-    public void Dispose() => Flujo.Dispose();
+    public void Dispose() => _flujo.Dispose();
 
-    private SslStream Flujo;
+    private SslStream _flujo;
 }
