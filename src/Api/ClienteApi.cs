@@ -1,6 +1,8 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+using zensaLix.Comun.Protocolo;
 
 namespace zensaLix.Comun.Api;
 
@@ -10,16 +12,16 @@ namespace zensaLix.Comun.Api;
 /// </summary>
 public sealed class ClienteApi : IDisposable
 {
-    private readonly System.Net.Http.HttpClient _http;
+    private readonly HttpClient _http;
     private readonly Uri _url;
 
-    public ClienteApi(ConfigApi config, System.Net.Http.HttpMessageHandler? manejador = null)
+    public ClienteApi(ConfigApi config, HttpMessageHandler? manejador = null)
     {
         _url = new Uri(config.Url);
         if (_url.Scheme != Uri.UriSchemeHttps && !(_url.IsLoopback && _url.Scheme == Uri.UriSchemeHttp))
             throw new ArgumentException("La dirección de la API tiene que ser https.");
 
-        _http = manejador is null ? new System.Net.Http.HttpClient() : new System.Net.Http.HttpClient(manejador);
+        _http = manejador is null ? new HttpClient() : new HttpClient(manejador);
         _http.Timeout = TimeSpan.FromSeconds(15);
         _http.DefaultRequestHeaders.Add("X-Api-Key", config.Clave);
     }
@@ -173,14 +175,14 @@ public sealed class ClienteApi : IDisposable
     /// <summary>
     /// Pide al servidor que firme el nonce para que otro equipo sepa que de verdad es este.
     /// </summary>
-    public async Task<zensaLix.Comun.Protocolo.IdentidadMsg> FirmarIdentidadAsync(byte[] nonce,
+    public async Task<IdentidadMsg> FirmarIdentidadAsync(byte[] nonce,
         CancellationToken ct = default)
     {
         var j = await LlamarAsync("identidad_firmar", new
         {
             nonce = Convert.ToBase64String(nonce),
         }, ct);
-        return new zensaLix.Comun.Protocolo.IdentidadMsg(
+        return new IdentidadMsg(
             Convert.FromBase64String(j["payload"]!.GetValue<string>()),
             Convert.FromBase64String(j["firma"]!.GetValue<string>()));
     }
@@ -248,30 +250,30 @@ public sealed class ClienteApi : IDisposable
 
 /// <summary>El usuario, tal y como lo manda la api.</summary>
 public sealed record UsuarioApi(
-    [property: System.Text.Json.Serialization.JsonPropertyName("id")] int Id,
-    [property: System.Text.Json.Serialization.JsonPropertyName("dni")] string Dni,
-    [property: System.Text.Json.Serialization.JsonPropertyName("nombre")] string Nombre,
-    [property: System.Text.Json.Serialization.JsonPropertyName("apellido")] string Apellido,
-    [property: System.Text.Json.Serialization.JsonPropertyName("rol")] string Rol)
+    [property: JsonPropertyName("id")] int Id,
+    [property: JsonPropertyName("dni")] string Dni,
+    [property: JsonPropertyName("nombre")] string Nombre,
+    [property: JsonPropertyName("apellido")] string Apellido,
+    [property: JsonPropertyName("rol")] string Rol)
 {
     public string NombreCompleto => $"{Nombre} {Apellido}".Trim();
 }
 
 /// <summary>La respuesta del login.</summary>
 public sealed record SesionApi(
-    [property: System.Text.Json.Serialization.JsonPropertyName("token")] string Token,
-    [property: System.Text.Json.Serialization.JsonPropertyName("debe_cambiar")] bool DebeCambiar,
-    [property: System.Text.Json.Serialization.JsonPropertyName("vence_en_horas")] int VenceEnHoras,
-    [property: System.Text.Json.Serialization.JsonPropertyName("usuario")] UsuarioApi Usuario);
+    [property: JsonPropertyName("token")] string Token,
+    [property: JsonPropertyName("debe_cambiar")] bool DebeCambiar,
+    [property: JsonPropertyName("vence_en_horas")] int VenceEnHoras,
+    [property: JsonPropertyName("usuario")] UsuarioApi Usuario);
 
 /// <summary>Un cliente de la libreta, sin sus equipos.</summary>
 public sealed record ClienteLib(
-    [property: System.Text.Json.Serialization.JsonPropertyName("id")] int Id,
-    [property: System.Text.Json.Serialization.JsonPropertyName("grupo_id")] int? GrupoId,
-    [property: System.Text.Json.Serialization.JsonPropertyName("nombre")] string Nombre,
-    [property: System.Text.Json.Serialization.JsonPropertyName("notas")] string? Notas);
+    [property: JsonPropertyName("id")] int Id,
+    [property: JsonPropertyName("grupo_id")] int? GrupoId,
+    [property: JsonPropertyName("nombre")] string Nombre,
+    [property: JsonPropertyName("notas")] string? Notas);
 
 /// <summary>Un grupo o carpeta de la libreta.</summary>
 public sealed record GrupoLib(
-    [property: System.Text.Json.Serialization.JsonPropertyName("id")] int Id,
-    [property: System.Text.Json.Serialization.JsonPropertyName("nombre")] string Nombre);
+    [property: JsonPropertyName("id")] int Id,
+    [property: JsonPropertyName("nombre")] string Nombre);
